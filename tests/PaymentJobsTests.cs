@@ -111,6 +111,7 @@ namespace Get.Plugin.Fitness1C.Tests
 
             Assert.Contains("[Ошибка] ", _screen.ToString());
             Assert.Contains("401", _screen.ToString());
+            Assert.Contains("Неверный логин или пароль", _screen.ToString());
         }
 
         private Fitness1CServer StartServer(string password)

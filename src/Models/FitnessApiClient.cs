@@ -66,9 +66,8 @@ namespace Get.Plugin.Fitness1C.Models
                     if (responseMessage.StatusCode != HttpStatusCode.OK)
                     {
                         isError = true;
+                        response = $"{(int)responseMessage.StatusCode} ({responseMessage.ReasonPhrase})\n{response}";
                     }
-
-                    responseMessage.EnsureSuccessStatusCode();
                 }
             }
 
