@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Text;
-using System.Runtime.CompilerServices;
 using Get.Plugin.Fitness1C.Models.DTOs;
 using Resto.Front.Api;
 using Newtonsoft.Json;
